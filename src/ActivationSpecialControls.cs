@@ -162,4 +162,35 @@ namespace CynoVan.IISMonitor
         }
         protected override void OnKeyUp(KeyEventArgs e) { pressed = false; Invalidate(); base.OnKeyUp(e); }
     }
+
+    internal sealed class ActivationPurchaseLink : Label
+    {
+        private static readonly Color LinkColor = Color.FromArgb(0, 84, 166);
+
+        internal ActivationPurchaseLink()
+        {
+            // A label takes no focus by default; the link joins the tab order so Space can open it.
+            SetStyle(ControlStyles.Selectable, true);
+            TabStop = true;
+            AutoSize = false;
+            Cursor = Cursors.Hand;
+        }
+
+        protected override void OnPaint(PaintEventArgs e)
+        {
+            // The text is drawn underlined in the link colour whatever font the window assigns.
+            using (Font underlined = new Font(Font, Font.Style | FontStyle.Underline))
+                TextRenderer.DrawText(e.Graphics, Text, underlined, ClientRectangle, Enabled ? LinkColor : ActivationTheme.Muted,
+                    TextFormatFlags.Left | TextFormatFlags.VerticalCenter | TextFormatFlags.WordBreak | TextFormatFlags.NoPrefix);
+            if (Focused && ShowFocusCues) ControlPaint.DrawFocusRectangle(e.Graphics, ClientRectangle);
+        }
+
+        protected override void OnGotFocus(EventArgs e) { Invalidate(); base.OnGotFocus(e); }
+        protected override void OnLostFocus(EventArgs e) { Invalidate(); base.OnLostFocus(e); }
+        protected override void OnKeyUp(KeyEventArgs e)
+        {
+            if (e.KeyCode == Keys.Space) OnClick(EventArgs.Empty);
+            base.OnKeyUp(e);
+        }
+    }
 }

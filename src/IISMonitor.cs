@@ -278,7 +278,7 @@ namespace CynoVan.IISMonitor
             Controls.Add(title);
         }
 
-        internal void SetValue(string display, string detail, Color? overrideColor)
+        internal void SetValue(string display, string detail, Color? overrideColor = null)
         {
             // Update only real visible changes to avoid repainting the same pixels.
             string safeDetail = string.IsNullOrWhiteSpace(detail) ? string.Empty : detail;
@@ -294,7 +294,7 @@ namespace CynoVan.IISMonitor
             if (value.ForeColor.ToArgb() != desiredValueColor.ToArgb()) value.ForeColor = desiredValueColor;
         }
 
-        internal void SetPrimaryValue(string display, Color? overrideColor)
+        internal void SetPrimaryValue(string display, Color? overrideColor = null)
         {
             Color desiredValueColor = overrideColor ?? Theme.Silver;
             if (!string.Equals(value.Text, display, StringComparison.Ordinal)) value.Text = display;

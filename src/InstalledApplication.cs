@@ -4,10 +4,24 @@ using System.Windows.Forms;
 
 namespace CynoVan.IISMonitor
 {
+    internal static class AppInfo
+    {
+        /// <summary>
+        /// Must match the engine version the scripts write to settings.json.
+        /// </summary>
+        internal const string Version = "3.0.20";
+    }
+
     internal static class InstalledApplication
     {
         internal const string ControllerMutex = @"Global\ZENRITRO-IISMonitor3-Controller";
         internal const string MaintenanceMutex = @"Global\ZENRITRO-IISMonitor3-Maintenance";
+
+        [STAThread]
+        private static int Main(string[] args)
+        {
+            return Run(args);
+        }
 
         internal static int Run(string[] args)
         {

@@ -93,7 +93,9 @@ namespace CynoVan.IISMonitor
                 security.AddAccessRule(new FileSystemAccessRule(
                     new SecurityIdentifier(WellKnownSidType.BuiltinUsersSid, null),
                     FileSystemRights.ReadAndExecute, full, PropagationFlags.None, AccessControlType.Allow));
-                Directory.SetAccessControl(Root, security);
+                // Mono has no Windows access lists; there the folder keeps its owner-only rights.
+                try { Directory.SetAccessControl(Root, security); }
+                catch (PlatformNotSupportedException) { }
                 RootPermissionsApplied = true;
             }
             // Runs on every call, because the folder can be hidden again after permissions were
