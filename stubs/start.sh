@@ -7,6 +7,9 @@ here=$(dirname "$(readlink -f "$0")")
 root=$(dirname "$here")
 export PATH="$PATH:$HOME/.dotnet/tools"
 export SystemDrive="${SystemDrive:-$HOME/IISMonitorSystemDrive}"
+for folder in logs/LogFiles/W3SVC1 logs/LogFiles/W3SVC2 logs/LogFiles/W3SVC3 wwwroot webdav shared archive; do
+    mkdir -p "$SystemDrive/inetpub/$folder"
+done
 export MONO_IOMAP=all
 "$here/machine-guid.sh"
 dotnet build -v q -nologo "$root/IISMonitor.csproj" >/dev/null
