@@ -93,7 +93,7 @@ namespace CynoVan.IISMonitor
                 security.AddAccessRule(new FileSystemAccessRule(
                     new SecurityIdentifier(WellKnownSidType.BuiltinUsersSid, null),
                     FileSystemRights.ReadAndExecute, full, PropagationFlags.None, AccessControlType.Allow));
-                // Mono has no Windows access lists; there the folder keeps its owner-only rights.
+                // Mono has no Windows access lists; there the folder keeps the rights it was created with.
                 try { Directory.SetAccessControl(Root, security); }
                 catch (PlatformNotSupportedException) { }
                 RootPermissionsApplied = true;
