@@ -19,6 +19,4 @@ python3 "$here/licence-server.py" 8765 &
 server=$!
 trap 'kill $server 2>/dev/null || true' EXIT
 cd "$here/Windows"
-status=0
-mono "$exe" "$@" || status=$?
-exit $status
+mono "$exe" "$@"
