@@ -419,6 +419,7 @@ function Get-5xxSites {
     @($names) -join ', '
 }
 
+# For each status, the comma list of the sites that answered it.
 function Get-AffectedSitesByStatus {
     $map = @{}
     foreach ($key in $S.StatusSites.Keys) {
@@ -426,6 +427,7 @@ function Get-AffectedSitesByStatus {
         if (-not $map.ContainsKey($status)) { $map[$status] = New-Object System.Collections.Generic.List[string] }
         $map[$status].Add($site)
     }
+    foreach ($status in @($map.Keys)) { $map[$status] = @($map[$status] | Sort-Object -Unique) -join ', ' }
     $map
 }
 
@@ -467,7 +469,7 @@ function Publish-LiveTables([string]$Now) {
     $affected = Get-AffectedSitesByStatus
     $statuses = New-Object System.Collections.Generic.List[object]
     foreach ($status in (Get-TopCounts $S.Statuses $AggregateRows)) {
-        $statuses.Add([ordered]@{ HttpStatus = $status.Key; AffectedSites = (@($affected[$status.Key] | Sort-Object -Unique) -join ', '); Requests = $status.Requests })
+        $statuses.Add([ordered]@{ HttpStatus = $status.Key; AffectedSites = [string]$affected[$status.Key]; Requests = $status.Requests })
     }
     $classes = New-Object System.Collections.Generic.List[object]
     foreach ($class in (Get-TopCounts $S.Classifications $AggregateRows)) { $classes.Add([ordered]@{ Classification = $class.Key; Requests = $class.Requests }) }
@@ -506,7 +508,7 @@ function Write-TotalsCsvs {
 
     $affected = Get-AffectedSitesByStatus
     $rows = New-Object System.Collections.Generic.List[object]
-    foreach ($status in (Get-TopCounts $S.Statuses $S.Statuses.Count)) { $rows.Add(@($status.Key, $status.Requests, (@($affected[$status.Key] | Sort-Object -Unique) -join ', '))) }
+    foreach ($status in (Get-TopCounts $S.Statuses $S.Statuses.Count)) { $rows.Add(@($status.Key, $status.Requests, [string]$affected[$status.Key])) }
     Write-CsvFile $out['HTTP_STATUS_TOTALS.csv'] @('HttpStatus', 'Requests', 'AffectedSites') $rows
 
     foreach ($table in @(@('REQUEST_CLASSIFICATION_TOTALS.csv', 'Classification', $S.Classifications), @('HTTP_METHOD_TOTALS.csv', 'Method', $S.Methods),
