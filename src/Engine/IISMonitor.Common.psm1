@@ -9,11 +9,13 @@ $script:Utf8 = New-Object System.Text.UTF8Encoding($false)
 $script:Invariant = [Globalization.CultureInfo]::InvariantCulture
 $script:DefaultLogFields = 'Date, Time, ClientIP, UserName, ServerIP, Method, UriStem, UriQuery, HttpStatus, Win32Status, TimeTaken, ServerPort, UserAgent, HttpSubStatus'
 $script:ActiveStatePattern = 'RUNNING|FINALIZING|STOP REQUESTED'
+$script:NetworkSessionName = 'AI Creations Now IIS Monitor 3.0 Network'
 # Windows PowerShell 5.1 serializes a wrapped array as {"value":[...],"Count":n} because of the Count
 # alias in its System.Array type data; without it arrays become plain JSON arrays.
 Remove-TypeData -TypeName System.Array -ErrorAction SilentlyContinue
 
 function Get-WorkerTaskName { $script:TaskName }
+function Get-NetworkSessionName { $script:NetworkSessionName }
 function Get-ProductBanner { $script:Banner }
 function Get-StorageCeilingBytes { $script:StorageCeilingBytes }
 
@@ -291,7 +293,94 @@ function Set-InterruptedSessionState($Context, [string]$State, [string]$Verdict,
     $true
 }
 
-Export-ModuleMember -Function Get-WorkerTaskName, Get-ProductBanner, Get-StorageCeilingBytes, Test-ActiveState,
+# Runs a program of %WINDIR%\System32 (logman.exe, tracerpt.exe) and returns its exit code and
+# output as one line. What the program prints on stderr does not stop the calling script.
+function Invoke-SystemTool([string]$Name, [string[]]$Arguments) {
+    $ErrorActionPreference = 'Continue'
+    $windows = $env:WINDIR
+    if (-not $windows) { $windows = $env:SystemRoot }
+    try {
+        $text = @(& (Join-PathParts @($windows, 'System32', $Name)) @Arguments 2>&1 | ForEach-Object { [string]$_ }) -join ' '
+        [pscustomobject]@{ ExitCode = $LASTEXITCODE; Output = $text.Trim() }
+    }
+    catch { [pscustomobject]@{ ExitCode = -1; Output = $_.Exception.Message } }
+}
+
+# Ends the engine's kernel network trace session. The session outlives the process that started
+# it, so the end of a run and every removal step end it; without a session logman only refuses.
+function Stop-NetworkCapture { Invoke-SystemTool 'logman.exe' @('stop', $script:NetworkSessionName, '-ets') }
+
+# An address range as its address bytes and prefix length.
+function ConvertTo-AddressRange([string]$Cidr) {
+    $address, $length = $Cidr.Split('/')
+    , @([Net.IPAddress]::Parse($address).GetAddressBytes(), [int]$length)
+}
+
+function Test-AddressInRange([byte[]]$Bytes, $Range) {
+    $network = $Range[0]
+    if ($Bytes.Length -ne $network.Length) { return $false }
+    $bits = $Range[1]
+    for ($i = 0; $bits -gt 0; $i++) {
+        $mask = 255
+        if ($bits -lt 8) { $mask = (0xFF00 -shr $bits) -band 0xFF }
+        if (($Bytes[$i] -band $mask) -ne ($network[$i] -band $mask)) { return $false }
+        $bits -= 8
+    }
+    $true
+}
+
+# Loopback, link-local, multicast, broadcast and unspecified addresses; private ranges.
+$script:LocalRanges = @('127.0.0.0/8', '169.254.0.0/16', '224.0.0.0/4', '255.255.255.255/32', '0.0.0.0/32', '::1/128', '::/128',
+    'fe80::/10', 'ff00::/8') | ForEach-Object { ConvertTo-AddressRange $_ }
+$script:PrivateRanges = @('10.0.0.0/8', '172.16.0.0/12', '192.168.0.0/16', '100.64.0.0/10', 'fc00::/7') | ForEach-Object { ConvertTo-AddressRange $_ }
+
+# IPv4 traffic on a dual-stack socket is reported with IPv4-mapped IPv6 addresses.
+function Get-PlainAddress([Net.IPAddress]$Address) {
+    if ($Address.IsIPv4MappedToIPv6) { return $Address.MapToIPv4() }
+    $Address
+}
+
+# The server addresses the scopes are measured from, given entries with Address and PrefixLength:
+# the selected server IPs with their connected subnets, and the broadcast address of each IPv4 subnet.
+function New-ServerTopology([string]$Interface, $Addresses) {
+    $selected = @(foreach ($entry in $Addresses) { , @((Get-PlainAddress $entry.Address).GetAddressBytes(), [int]$entry.PrefixLength) })
+    $broadcasts = @(foreach ($range in $selected) {
+            if ($range[0].Length -ne 4) { continue }
+            $bytes = [byte[]]$range[0].Clone()
+            for ($i = 0; $i -lt 4; $i++) { $bytes[$i] = $bytes[$i] -bor (255 -shr [Math]::Min(8, [Math]::Max(0, $range[1] - 8 * $i))) }
+            , @($bytes, 32)
+        })
+    $detail = 'Selected server IP not determined'
+    if ($selected.Count -gt 0) { $detail = 'Selected server IP ' + (@($Addresses | ForEach-Object { "$($_.Address)/$($_.PrefixLength)" }) -join ', ') + " on $Interface" }
+    [pscustomobject]@{ Selected = $selected; Broadcasts = $broadcasts; Detail = $detail }
+}
+
+# The addresses of the up, non-loopback interface that holds the default gateway.
+function Get-ServerTopology {
+    foreach ($nic in [Net.NetworkInformation.NetworkInterface]::GetAllNetworkInterfaces()) {
+        if ($nic.OperationalStatus -ne 'Up' -or $nic.NetworkInterfaceType -eq 'Loopback') { continue }
+        $properties = $nic.GetIPProperties()
+        $gateways = @($properties.GatewayAddresses | Where-Object { -not $_.Address.Equals([Net.IPAddress]::Any) -and -not $_.Address.Equals([Net.IPAddress]::IPv6Any) })
+        if ($gateways.Count -gt 0) { return New-ServerTopology $nic.Name @($properties.UnicastAddresses) }
+    }
+    throw 'No network interface that is up holds a default gateway.'
+}
+
+# The scope of the traffic between a local and a remote address of this server: the first rule that holds.
+function Get-NetworkScope([Net.IPAddress]$Local, [Net.IPAddress]$Remote, $Topology) {
+    $localBytes = (Get-PlainAddress $Local).GetAddressBytes()
+    $remoteBytes = (Get-PlainAddress $Remote).GetAddressBytes()
+    foreach ($range in $script:LocalRanges + $Topology.Broadcasts) {
+        if ((Test-AddressInRange $localBytes $range) -or (Test-AddressInRange $remoteBytes $range)) { return 'LOCAL_MULTICAST' }
+    }
+    if (-not @($Topology.Selected | Where-Object { Test-AddressInRange $localBytes @($_[0], ($_[0].Length * 8)) })) { return 'OTHER_SERVER_IP' }
+    foreach ($range in $Topology.Selected) { if (Test-AddressInRange $remoteBytes $range) { return 'LAN' } }
+    foreach ($range in $script:PrivateRanges) { if (Test-AddressInRange $remoteBytes $range) { return 'PRIVATE_ROUTED_VPN' } }
+    'EXTERNAL'
+}
+
+Export-ModuleMember -Function Get-WorkerTaskName, Get-NetworkSessionName, Invoke-SystemTool, Stop-NetworkCapture, New-ServerTopology,
+    Get-ServerTopology, Get-NetworkScope, Get-ProductBanner, Get-StorageCeilingBytes, Test-ActiveState,
     Get-IsoNow, Format-IsoTime, Join-PathParts, ConvertTo-LocalPath, Read-JsonFile, Write-AtomicText,
     Write-AtomicJson, Write-AtomicLines, Add-TextLines, ConvertTo-CsvLine, Write-CsvFile, Get-EngineContext,
     Get-WorkerTask, Get-WorkerTaskState, Wait-WorkerTaskState, Write-TaskStatus, Get-IISConfigPath,

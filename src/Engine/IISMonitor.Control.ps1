@@ -6,6 +6,7 @@ param([string]$Operation)
 
 $ErrorActionPreference = 'Stop'
 $TaskName = 'AI Creations Now IIS Monitor 3.0 Worker'
+$NetworkSessionName = 'AI Creations Now IIS Monitor 3.0 Network'
 $DefaultLogFields = 'Date, Time, ClientIP, UserName, ServerIP, Method, UriStem, UriQuery, HttpStatus, Win32Status, TimeTaken, ServerPort, UserAgent, HttpSubStatus'
 
 try { [Console]::OutputEncoding = New-Object System.Text.UTF8Encoding($false) } catch { }
@@ -23,6 +24,16 @@ function Get-ExactTask {
         if ($e.CategoryInfo.Category -ne 'ObjectNotFound') { throw $e }
     }
     return $null
+}
+
+# Ends the worker's kernel network trace session, which outlives a worker that was ended.
+# Without a session logman only refuses, which is ignored.
+function Stop-NetworkTrace {
+    $ErrorActionPreference = 'Continue'
+    $logman = [IO.Path]::Combine([string]$env:WINDIR, 'System32', 'logman.exe')
+    if (Test-Path -LiteralPath $logman -PathType Leaf) {
+        try { & $logman stop $NetworkSessionName -ets 2>&1 | Out-Null } catch { }
+    }
 }
 
 function Convert-IisPath([string]$Path) {
@@ -187,6 +198,7 @@ try {
                 try { Unregister-ScheduledTask -TaskName $TaskName -Confirm:$false -ErrorAction Stop } catch { }
                 if ($null -ne (Get-ExactTask)) { throw "The scheduled task '$TaskName' could not be removed." }
             }
+            Stop-NetworkTrace
         }
         'SiteProfiles' { Out-Line (Get-SiteProfiles) }
         'SiteNames' { foreach ($site in @(Get-Sites)) { Out-Line $site.SiteName } }

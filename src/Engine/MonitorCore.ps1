@@ -1,8 +1,9 @@
 # AI Creations Now IIS Monitor 3 - the monitoring worker (Engine\MonitorCore.ps1), run by TaskRunner.ps1
 # inside the scheduled task. Every three seconds it reads the new whole lines of the selected sites'
-# W3C logs with the compiled parser in IISMonitor.Runtime.exe, samples the host counters and publishes
-# the session files: LIVE_TABLES.json, then LIVE_METRICS.json (session copy and Current copy), the
-# CSVs and the text reports. It ends when the planned duration has elapsed or Stop-Monitor.ps1 has
+# W3C logs with the compiled parser in IISMonitor.Runtime.exe, samples the host counters, adds up the
+# server's TCP/UDP bytes by endpoint scope from a kernel network trace and publishes the session
+# files: LIVE_TABLES.json, then LIVE_METRICS.json (session copy and Current copy), NETWORK_TRAFFIC.json,
+# the CSVs and the text reports. It ends when the planned duration has elapsed or Stop-Monitor.ps1 has
 # left a stop request, after publishing a final, non-active State. It only reads IIS.
 
 $ErrorActionPreference = 'Stop'
@@ -22,6 +23,12 @@ $MaxJsonTextChars = 1024
 $MaxErrorEntries = 1000
 $MaxActiveRequestRows = 100
 $StorageReserveBytes = 64MB
+$NetworkTopologyCycles = 20
+# Microsoft-Windows-Kernel-Network events read from the trace: id = (receive, UDP). TCP send and
+# receive are 10/11 (IPv4) and 26/27 (IPv6), UDP 42/43 and 58/59.
+$NetworkEvents = @{ 10 = @($false, $false); 11 = @($true, $false); 26 = @($false, $false); 27 = @($true, $false)
+    42 = @($false, $true); 43 = @($true, $true); 58 = @($false, $true); 59 = @($true, $true)
+}
 $Invariant = [Globalization.CultureInfo]::InvariantCulture
 
 $DetailHeader = @('TimestampLocal', 'TimestampUtc', 'TimestampConfidence', 'SiteName', 'Method', 'UriStem', 'UriQuery',
@@ -61,7 +68,7 @@ foreach ($name in @('LIVE_METRICS.json', 'LIVE_TABLES.json', 'RUN_RESULT.json', 
         'WEBSITE_TOTALS.csv', 'FILE_URL_TOTALS.csv', 'CLIENT_TOTALS.csv', 'HTTP_STATUS_TOTALS.csv', 'REQUEST_CLASSIFICATION_TOTALS.csv',
         'HTTP_METHOD_TOTALS.csv', 'USER_AGENT_TOTALS.csv', 'ACTIVE_REQUEST_SNAPSHOTS.csv', 'IIS_SITE_INVENTORY.csv',
         'READ_ONLY_FIELD_CAPABILITIES.csv', 'LIVE_DASHBOARD.txt', 'SUMMARY.txt', 'ERRORS_COMPACT.txt',
-        'IIS_CONFIGURATION_INTEGRITY.txt', 'STORAGE_BUDGET.txt', 'INITIALIZATION_TRACE.txt')) {
+        'IIS_CONFIGURATION_INTEGRITY.txt', 'STORAGE_BUDGET.txt', 'INITIALIZATION_TRACE.txt', 'NETWORK_TRAFFIC.json')) {
     $out[$name] = Join-Path $session $name
 }
 
@@ -86,6 +93,16 @@ $S = @{
     OtherBytes = 0L; OwnedBytes = 0L; SessionBytes = 0L; DetailAllowance = 0L
     Peak = @{}; Minimum = @{}; QueueSamples = 0L; QueuePositiveSamples = 0L; RejectedBaseline = $null
     ConfigBaseline = ''; ConfigUnchanged = $true; ConfigChangedAt = ''
+}
+# The network trace: one trace file per cycle, closed and read at the cycle's end. Rows keep the
+# scope totals in the order of the scope rules; Scopes caches the scope of each address pair.
+$N = @{
+    Available = $false; Ended = $false; Stopped = $false; Interrupted = $false; Reason = ''; Folder = Join-Path $context.EngineRoot 'Network'
+    Segment = ''; SegmentNumber = 0; SwitchedUtc = [DateTime]::UtcNow; StartedUtc = ''; Events = 0L; EventsLost = 0L; BuffersLost = 0L
+    DecodeErrors = 0L; TopologyFailures = 0L; TopologyError = ''; Topology = (New-ServerTopology '' @()); Scopes = @{}; Rows = [ordered]@{}
+}
+foreach ($scope in @('LOCAL_MULTICAST', 'OTHER_SERVER_IP', 'LAN', 'PRIVATE_ROUTED_VPN', 'EXTERNAL')) {
+    $N.Rows[$scope] = @{ Sent = 0L; Received = 0L; UdpSent = 0L; UdpReceived = 0L; CycleSent = 0L; CycleReceived = 0L }
 }
 
 function Add-ErrorEntry([string]$Scope, [string]$Text) {
@@ -596,6 +613,143 @@ function Add-ExecutingRequests([string]$Now) {
     if ($rows.Count -gt 0) { Add-TextLines $out['ACTIVE_REQUEST_SNAPSHOTS.csv'] @($rows | ForEach-Object { ConvertTo-CsvLine $_ }) }
 }
 
+# Re-reads the server addresses; a failed read keeps the last good ones.
+function Update-NetworkTopology {
+    try {
+        $N.Topology = Get-ServerTopology
+        $N.TopologyError = ''
+        $N.Scopes.Clear()
+    }
+    catch {
+        $N.TopologyFailures++
+        $N.TopologyError = $_.Exception.Message
+    }
+}
+
+# Starts the kernel network trace for the run (ending a session an abruptly ended run left behind).
+# Without it the run goes on and the network figures are marked unavailable.
+function Start-NetworkCapture {
+    [void](Stop-NetworkCapture)
+    [void][IO.Directory]::CreateDirectory($N.Folder)
+    $N.Segment = Join-Path $N.Folder 'network-0.etl'
+    $started = Invoke-SystemTool 'logman.exe' @('start', (Get-NetworkSessionName), '-p', 'Microsoft-Windows-Kernel-Network', '0x30', '-o', $N.Segment, '-ets')
+    $N.SwitchedUtc = [DateTime]::UtcNow
+    $N.StartedUtc = Format-IsoTime $N.SwitchedUtc
+    if ($started.ExitCode -eq 0) { $N.Available = $true } else { $N.Reason = $started.Output }
+}
+
+# Adds one decoded event. The trace header carries the session's lost events and buffers so far;
+# a send or receive event carries its size, daddr (the remote address) and saddr (the local one).
+function Add-NetworkEvent([int]$Id, $Fields) {
+    if ($Fields.ContainsKey('EventsLost')) {
+        $N.EventsLost = [Math]::Max($N.EventsLost, [long]$Fields['EventsLost'])
+        $N.BuffersLost = [Math]::Max($N.BuffersLost, [long]$Fields['BuffersLost'])
+    }
+    $kind = $NetworkEvents[$Id]
+    if ($null -eq $kind) { return }
+    $N.Events++
+    $size = 0L
+    $key = [string]$Fields['saddr'] + '|' + [string]$Fields['daddr']
+    $scope = $N.Scopes[$key]
+    if ($null -eq $scope) {
+        $local = $null; $remote = $null
+        if (-not ([Net.IPAddress]::TryParse([string]$Fields['saddr'], [ref]$local) -and [Net.IPAddress]::TryParse([string]$Fields['daddr'], [ref]$remote))) {
+            $N.DecodeErrors++
+            return
+        }
+        if ($N.Scopes.Count -ge 50000) { $N.Scopes.Clear() }
+        $scope = Get-NetworkScope $local $remote $N.Topology
+        $N.Scopes[$key] = $scope
+    }
+    if (-not [long]::TryParse([string]$Fields['size'], [ref]$size)) { $N.DecodeErrors++; return }
+    $row = $N.Rows[$scope]
+    if ($kind[0]) {
+        $row.Received += $size; $row.CycleReceived += $size
+        if ($kind[1]) { $row.UdpReceived += $size }
+    }
+    else {
+        $row.Sent += $size; $row.CycleSent += $size
+        if ($kind[1]) { $row.UdpSent += $size }
+    }
+}
+
+# Decodes one closed trace file with tracerpt and adds its events; both files are then deleted.
+function Read-NetworkTrace([string]$Path) {
+    if (-not (Test-Path -LiteralPath $Path)) { return }
+    $xml = $Path + '.xml'
+    try {
+        $decoded = Invoke-SystemTool 'tracerpt.exe' @($Path, '-o', $xml, '-of', 'XML', '-y')
+        if ($decoded.ExitCode -ne 0) {
+            $N.DecodeErrors++
+            Add-ErrorEntry 'NETWORK' "A network trace file could not be decoded: $($decoded.Output)"
+            return
+        }
+        $reader = [Xml.XmlReader]::Create($xml)
+        try {
+            $id = -1; $fields = @{}
+            while (-not $reader.EOF) {
+                if ($reader.NodeType -ne [Xml.XmlNodeType]::Element) { [void]$reader.Read(); continue }
+                switch ($reader.LocalName) {
+                    'Event' { Add-NetworkEvent $id $fields; $id = -1; $fields = @{}; [void]$reader.Read() }
+                    'EventID' { $id = $reader.ReadElementContentAsInt() }
+                    'Data' { $name = $reader.GetAttribute('Name'); $fields[$name] = $reader.ReadElementContentAsString() }
+                    default { [void]$reader.Read() }
+                }
+            }
+            Add-NetworkEvent $id $fields
+        }
+        finally { $reader.Dispose() }
+    }
+    finally { Remove-Item -LiteralPath $Path, $xml -Force -ErrorAction SilentlyContinue }
+}
+
+# Closes this cycle's trace file (with the final State the trace ends), adds its events and
+# returns the NetworkAttribution object. Rates are the cycle's bytes over the time since the last switch.
+function Update-NetworkAttribution([string]$FinalState) {
+    if ($S.Cycle -gt 0 -and $S.Cycle % $NetworkTopologyCycles -eq 0) { Update-NetworkTopology }
+    foreach ($row in $N.Rows.Values) { $row.CycleSent = 0L; $row.CycleReceived = 0L }
+    $nowUtc = [DateTime]::UtcNow
+    $seconds = ($nowUtc - $N.SwitchedUtc).TotalSeconds
+    if ($N.Available -and -not $N.Ended) {
+        $closed = $N.Segment
+        if ($FinalState) {
+            $switched = Stop-NetworkCapture
+            $N.Ended = $true
+            $N.Stopped = $switched.ExitCode -eq 0
+        }
+        else {
+            $N.SegmentNumber++
+            $N.Segment = Join-Path $N.Folder ('network-' + $N.SegmentNumber + '.etl')
+            $switched = Invoke-SystemTool 'logman.exe' @('update', 'trace', (Get-NetworkSessionName), '-o', $N.Segment, '-ets')
+        }
+        $N.SwitchedUtc = $nowUtc
+        if ($switched.ExitCode -ne 0) {
+            $N.Ended = $true
+            $N.Interrupted = $true
+            $N.Reason = $switched.Output
+            Add-ErrorEntry 'NETWORK' "The network trace ended early: $($switched.Output)"
+        }
+        Read-NetworkTrace $closed
+    }
+    $status = 'CAPTURING'
+    $detail = $N.Topology.Detail
+    if ($N.TopologyError) { $detail += "; last address read failed: $($N.TopologyError)" }
+    if (-not $N.Available) { $status = 'UNAVAILABLE'; $detail += "; capture unavailable: $($N.Reason)" }
+    elseif ($N.Interrupted) { $status = 'INTERRUPTED'; $detail += "; capture interrupted: $($N.Reason)" }
+    elseif ($FinalState) { $status = 'FINAL' }
+    $rows = foreach ($scope in $N.Rows.Keys) {
+        $row = $N.Rows[$scope]
+        [ordered]@{ Category = $scope; BytesSent = $row.Sent; BytesReceived = $row.Received; UdpBytesSent = $row.UdpSent; UdpBytesReceived = $row.UdpReceived
+            OutboundMbps = (Get-FiniteNumber ($row.CycleSent * 8.0 / $seconds / 1000000.0) 3); InboundMbps = (Get-FiniteNumber ($row.CycleReceived * 8.0 / $seconds / 1000000.0) 3)
+        }
+    }
+    [ordered]@{
+        Available = $N.Available; Complete = ($N.Available -and -not $N.Interrupted -and $N.EventsLost -eq 0 -and $N.BuffersLost -eq 0 -and $N.DecodeErrors -eq 0)
+        Status = $status; EventsObserved = $N.Events; EventsLost = $N.EventsLost; BuffersLost = $N.BuffersLost; DecodeErrors = $N.DecodeErrors
+        TopologyRefreshFailures = $N.TopologyFailures; Detail = $detail; StartedUtc = $N.StartedUtc; UpdatedUtc = (Format-IsoTime $nowUtc); Rows = @($rows)
+    }
+}
+
 function Invoke-Cycle([string]$FinalState) {
     Update-Storage
     Update-TrackedFiles
@@ -684,6 +838,8 @@ function Invoke-Cycle([string]$FinalState) {
     $m.FileTotalsCsv = $out['FILE_URL_TOTALS.csv']
     $m.StatusTotalsCsv = $out['HTTP_STATUS_TOTALS.csv']
     $m.ClassificationTotalsCsv = $out['REQUEST_CLASSIFICATION_TOTALS.csv']
+    $m.NetworkAttribution = Update-NetworkAttribution $FinalState
+    Write-AtomicJson $out['NETWORK_TRAFFIC.json'] $m.NetworkAttribution
 
     # LIVE_TABLES.json is rewritten only when the totals changed (and always for the final State),
     # and before the metrics that name its revision.
@@ -817,6 +973,9 @@ Write-CsvFile $out['READ_ONLY_FIELD_CAPABILITIES.csv'] @('SiteName', 'IISField',
 $S.ConfigBaseline = Get-ConfigHashOrState
 Write-ConfigurationIntegrity $S.ConfigBaseline
 $hasGetCounter = $null -ne (Get-Command Get-Counter -ErrorAction SilentlyContinue)
+Update-NetworkTopology
+Start-NetworkCapture
+Write-Trace "Network trace: $(if ($N.Available) { 'started' } else { 'unavailable: ' + $N.Reason }); $($N.Topology.Detail)."
 Add-TextLines $out['PERFORMANCE_SAMPLES.csv'] @(ConvertTo-CsvLine $PerformanceHeader)
 # ProcessBatch writes the detail rows (no header) through this writer; readers may open the file meanwhile.
 $detailStream = New-Object System.IO.FileStream($out['COMPLETED_REQUESTS.csv'], [IO.FileMode]::Append, [IO.FileAccess]::Write, [IO.FileShare]'ReadWrite, Delete')
@@ -845,5 +1004,6 @@ try {
 }
 finally {
     $detailWriter.Dispose()
+    if ($N.Available -and -not $N.Stopped) { [void](Stop-NetworkCapture) }
     Remove-Item -LiteralPath $context.WorkerPidFile -Force -ErrorAction SilentlyContinue
 }

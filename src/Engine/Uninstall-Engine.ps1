@@ -1,5 +1,5 @@
 # AI Creations Now IIS Monitor 3 - removes the temporary engine (Engine\Uninstall-Engine.ps1).
-# Stops any worker, unregisters the exact scheduled task and deletes the Engine folder this script
+# Stops any worker and its network trace, unregisters the exact scheduled task and deletes the Engine folder this script
 # runs from. Sessions, Packages and the Control folder are kept. Quiet on success; INCOMPLETE or
 # FORCED in the output tells the app that removal or finalization needs attention.
 param([switch]$PriorStopFailed)
@@ -44,6 +44,8 @@ if ($null -ne $context) {
     }
 }
 
+# The worker's kernel network trace outlives a worker that was ended.
+[void](Stop-NetworkCapture)
 if ($null -ne (Get-WorkerTask)) { Unregister-ScheduledTask -TaskName $taskName -Confirm:$false }
 if ($null -ne (Get-WorkerTask)) { $notes.Add("INCOMPLETE: the scheduled task '$taskName' could not be removed.") }
 

@@ -1,6 +1,8 @@
 using System;
+using System.Diagnostics;
 using System.IO;
 using System.Linq;
+using System.Text;
 using Xunit;
 
 [assembly: CollectionBehavior(DisableTestParallelization = true)]
@@ -71,6 +73,44 @@ namespace CynoVan.IISMonitor.Tests
             Assert.Equal(2, InstalledApplication.Run(new[] { "foo" }));
             Assert.Equal(2, InstalledApplication.Run(new[] { "--uninstall-cleanup", "now" }));
             Assert.Equal(2, InstalledApplication.Run(new[] { "--UNINSTALL-CLEANUP" }));
+        }
+    }
+
+    public class NetworkScopeRulesTests
+    {
+        [Fact]
+        public void EachEndpointPairFallsInTheFirstScopeWhoseRuleHolds()
+        {
+            // Local address, remote address, scope; the server's selected IPs are 192.0.2.2/24 and 2001:db8:1::2/64.
+            string[][] cases =
+            {
+                new[] { "192.0.2.2", "127.0.0.1", "LOCAL_MULTICAST" }, new[] { "169.254.7.1", "192.0.2.9", "LOCAL_MULTICAST" },
+                new[] { "192.0.2.2", "224.0.0.251", "LOCAL_MULTICAST" }, new[] { "192.0.2.2", "192.0.2.255", "LOCAL_MULTICAST" },
+                new[] { "2001:db8:1::2", "ff02::1:2", "LOCAL_MULTICAST" }, new[] { "fe80::1", "fe80::2", "LOCAL_MULTICAST" },
+                new[] { "198.51.100.7", "192.0.2.9", "OTHER_SERVER_IP" }, new[] { "2001:db8:9::1", "2001:db8:1::9", "OTHER_SERVER_IP" },
+                new[] { "192.0.2.2", "192.0.2.200", "LAN" }, new[] { "::ffff:192.0.2.2", "::ffff:192.0.2.7", "LAN" },
+                new[] { "2001:db8:1::2", "2001:db8:1::ffff", "LAN" },
+                new[] { "192.0.2.2", "10.255.255.53", "PRIVATE_ROUTED_VPN" }, new[] { "192.0.2.2", "100.64.0.1", "PRIVATE_ROUTED_VPN" },
+                new[] { "2001:db8:1::2", "fd12::1", "PRIVATE_ROUTED_VPN" },
+                new[] { "192.0.2.2", "192.0.3.1", "EXTERNAL" }, new[] { "192.0.2.2", "172.32.0.1", "EXTERNAL" },
+                new[] { "2001:db8:1::2", "2001:db8:1:1::1", "EXTERNAL" }, new[] { "192.0.2.2", "104.16.0.1", "EXTERNAL" }
+            };
+            string script = "Import-Module '" + Path.Combine(EngineHost.Repository, "src", "Engine", "IISMonitor.Common.psm1") + "'; " +
+                "$t = New-ServerTopology 'eth0' @([pscustomobject]@{ Address = [Net.IPAddress]'192.0.2.2'; PrefixLength = 24 }, " +
+                "[pscustomobject]@{ Address = [Net.IPAddress]'2001:db8:1::2'; PrefixLength = 64 }); " +
+                string.Join("; ", cases.Select(c => "Get-NetworkScope '" + c[0] + "' '" + c[1] + "' $t"));
+            ProcessStartInfo start = new ProcessStartInfo(Path.Combine(EngineHost.Repository, "stubs", "Windows", "System32", "WindowsPowerShell", "v1.0", "powershell.exe"),
+                "-NoProfile -NonInteractive -EncodedCommand " + Convert.ToBase64String(Encoding.Unicode.GetBytes(script)))
+            {
+                UseShellExecute = false,
+                RedirectStandardOutput = true
+            };
+            using (Process process = Process.Start(start))
+            {
+                string[] scopes = process.StandardOutput.ReadToEnd().Split(new[] { '\n' }, StringSplitOptions.RemoveEmptyEntries).Select(line => line.Trim()).ToArray();
+                process.WaitForExit();
+                Assert.Equal(cases.Select(c => c[2]), scopes);
+            }
         }
     }
 

@@ -4,6 +4,8 @@ using System.Diagnostics;
 using System.Globalization;
 using System.IO;
 using System.Linq;
+using System.Net;
+using System.Net.Sockets;
 using System.Text;
 using System.Threading;
 using System.Web.Script.Serialization;
@@ -110,6 +112,49 @@ namespace CynoVan.IISMonitor.Tests
             File.Delete(next);
         }
 
+        private static Dictionary<string, object> NetworkRow(Dictionary<string, object> network, string category)
+        {
+            return ((System.Collections.ArrayList)network["Rows"]).Cast<Dictionary<string, object>>().Single(row => Convert.ToString(row["Category"]) == category);
+        }
+
+        [Fact]
+        public void LoopbackTrafficIsCountedAsLocalAndTheCaptureEndsWithTheRun()
+        {
+            string desktop;
+            EngineManager engine = EngineHost.Create(out desktop);
+            string metricsPath = Path.Combine(desktop, "AI Creations Now IIS Monitor Results", "Current", "LIVE_METRICS.json");
+            engine.EnsureInstalled();
+            engine.Start(1, new[] { "Default Web Site" });
+            WaitFor(metricsPath, m => Convert.ToString(m["State"]) == "RUNNING");
+            const int payload = 300000;
+            TcpListener listener = new TcpListener(IPAddress.Loopback, 0);
+            listener.Start();
+            using (TcpClient client = new TcpClient())
+            {
+                client.Connect(IPAddress.Loopback, ((IPEndPoint)listener.LocalEndpoint).Port);
+                using (TcpClient server = listener.AcceptTcpClient())
+                {
+                    client.GetStream().Write(new byte[payload], 0, payload);
+                    byte[] buffer = new byte[65536];
+                    for (int received = 0; received < payload; ) received += server.GetStream().Read(buffer, 0, buffer.Length);
+                }
+            }
+            listener.Stop();
+            Dictionary<string, object> metrics = WaitFor(metricsPath, m => Number(NetworkRow((Dictionary<string, object>)m["NetworkAttribution"], "LOCAL_MULTICAST"), "BytesReceived") >= payload);
+            Dictionary<string, object> network = (Dictionary<string, object>)metrics["NetworkAttribution"];
+            Assert.Equal(true, network["Available"]);
+            Assert.Equal("CAPTURING", network["Status"]);
+            Assert.True(Number(NetworkRow(network, "LOCAL_MULTICAST"), "BytesSent") >= payload);
+            Assert.Equal(5, ((System.Collections.ArrayList)network["Rows"]).Count);
+
+            string session = Convert.ToString(metrics["SessionDirectory"]);
+            Assert.DoesNotContain("WARNING", engine.StopAndRemove(), StringComparison.OrdinalIgnoreCase);
+            Dictionary<string, object> final = ReadJson(Path.Combine(session, "NETWORK_TRAFFIC.json"));
+            Assert.Equal("FINAL", final["Status"]);
+            Assert.True(Number(NetworkRow(final, "LOCAL_MULTICAST"), "BytesReceived") >= payload);
+            Assert.Empty(Process.GetProcessesByName("tcpdump"));
+        }
+
         [Fact]
         public void ElapsedRunCompletesAndIsPackagedThenDeleted()
         {
@@ -122,7 +167,8 @@ namespace CynoVan.IISMonitor.Tests
             string session = File.ReadAllText(Path.Combine(results, "Current", "LATEST_SESSION.txt")).Trim();
             Dictionary<string, object> final = WaitFor(Path.Combine(session, "LIVE_METRICS.json"), m => Convert.ToString(m["State"]) == "COMPLETED");
             Assert.Equal(0, Number(final, "CompletedRequests"));
-            Assert.True(File.Exists(Path.Combine(session, "RUN_RESULT.json")));
+            // RUN_RESULT.json follows the final metrics within the same cycle.
+            WaitFor(Path.Combine(session, "RUN_RESULT.json"), r => Convert.ToString(r["State"]) == "COMPLETED", 10);
             // The task leaves Running by itself, so the session can be packaged.
             Stopwatch clock = Stopwatch.StartNew();
             string package = null;
