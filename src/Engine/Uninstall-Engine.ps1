@@ -1,7 +1,7 @@
 # AI Creations Now IIS Monitor 3 - removes the temporary engine (Engine\Uninstall-Engine.ps1).
-# Stops any worker and its network trace, unregisters the exact scheduled task and deletes the Engine folder this script
-# runs from. Sessions, Packages and the Control folder are kept. Quiet on success; INCOMPLETE or
-# FORCED in the output tells the app that removal or finalization needs attention.
+# Stops any worker and its network trace, unregisters the exact scheduled task and deletes the
+# Engine folder this script runs from. Sessions, Packages and the Control folder are kept. Quiet on
+# success; INCOMPLETE or FORCED in the output tells the app that removal or finalization needs attention.
 param([switch]$PriorStopFailed)
 
 $ErrorActionPreference = 'Stop'
