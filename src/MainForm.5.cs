@@ -413,9 +413,10 @@ namespace CynoVan.IISMonitor
             SetGridStatus(statusGrid, liveStatuses.Count.ToString("N0", CultureInfo.CurrentCulture) + " STATUSES • " + aggregateCoverage, liveStatuses.Count > 0 ? Theme.Green : Theme.Muted);
             SetGridStatus(classificationGrid, liveClassifications.Count.ToString("N0", CultureInfo.CurrentCulture) + " CLASSES • " + aggregateCoverage, liveClassifications.Count > 0 ? Theme.Green : Theme.Muted);
 
+            // Runs only when neither the live window nor the disk history showed a request row.
             // The aggregate row counts are passed on, so grids that already show rows keep their
             // status text.
-            if (liveRequests.Count == 0)
+            if (liveRequests.Count == 0 && boundedDiskSiteRows == 0)
             {
                 ApplyEmptyCollectorStatus(metrics, liveSites.Count, liveFiles.Count, liveStatuses.Count, liveClassifications.Count);
             }
