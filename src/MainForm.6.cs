@@ -173,9 +173,9 @@ namespace CynoVan.IISMonitor
                 var lines = tail
                     ? ReadTailLines(path, maxRows)
                     : ReadSharedLines(path, requestLimit).Skip(1).Take(maxRows).ToList();
-                // A tail read of a short file can include the header line itself, so it is dropped
-                // here.
-                if (lines.Count > 0 && lines[0] == header) lines.RemoveAt(0);
+                // A tail read of a short file can include the header line itself, with the byte
+                // order mark that ReadFirstLine strips, so it is dropped here.
+                if (lines.Count > 0 && lines[0].TrimStart('\uFEFF') == header) lines.RemoveAt(0);
                 if (newestFirst) lines.Reverse();
 
                 // A byte order mark at the start of the file would otherwise become part of the
