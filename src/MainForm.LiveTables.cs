@@ -159,7 +159,7 @@ namespace CynoVan.IISMonitor
             int contentRows = FillContentGridsFromAggregateCsv(filePath);
             int statusesShown = FillGridFromCsv(statusGrid, statusPath, 1024, false, false);
             int classesShown = FillGridFromCsv(classificationGrid, classificationPath, 128, false, false);
-            int historyShown = FillGridFromCsv(recentGrid, requestPath, 2000, true, true);
+            int historyShown = FillGridFromCsv(recentGrid, requestPath, RequestHistoryDisplayRowLimit, true, true);
 
             // When request history loaded but some aggregate CSVs produced no rows, only those
             // empty grids are rebuilt from COMPLETED_REQUESTS.csv. Grids that already have rows
@@ -448,7 +448,7 @@ namespace CynoVan.IISMonitor
                 List<object[]> errorRows = new List<object[]>();
                 // Only the last 2,000 lines are read, so the grid shows a bounded tail rather than
                 // the whole session.
-                foreach (string line in ReadTailLines(path, 2000))
+                foreach (string line in ReadTailLines(path, RequestHistoryDisplayRowLimit))
                 {
                     if (string.IsNullOrWhiteSpace(line))
                     {

@@ -203,7 +203,7 @@ namespace CynoVan.IISMonitor
             if (string.IsNullOrWhiteSpace(headerLine)) return 0;
             // Reads at most the last 2000 lines, so the row count returned is bounded by that
             // figure.
-            var allTail = ReadTailLines(path, 2000);
+            var allTail = ReadTailLines(path, FullLogDisplayRowLimit);
             // Strips a UTF-8 byte order mark so the first header name compares cleanly.
             string[] allHeaders = ParseCsvLine(headerLine.TrimStart('\uFEFF')).ToArray();
             // Keeps the original column positions so each row can be projected onto the visible
