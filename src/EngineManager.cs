@@ -528,7 +528,7 @@ namespace CynoVan.IISMonitor
                     throw new InvalidOperationException("Safety check refused a reparse-point monitor storage root: " + managedRoot);
             }
             string taskState = GetTaskState();
-            bool canMutateCurrentSession = RuntimeRecoveryRules.CanInstallForTaskState(taskState);
+            bool canDeleteSessions = RuntimeRecoveryRules.CanInstallForTaskState(taskState);
             List<string> deleted = new List<string>();
             List<string> validated = new List<string>();
             HashSet<string> seen = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
@@ -546,7 +546,7 @@ namespace CynoVan.IISMonitor
                     throw new InvalidOperationException("Safety check refused a path outside the monitor-owned Sessions and Packages folders: " + fullPath);
                 // Sessions can only be removed when the task state allows reinstall. ZIP packages
                 // may be removed in any task state.
-                if (isSession && !canMutateCurrentSession)
+                if (isSession && !canDeleteSessions)
                     throw new InvalidOperationException("Session deletion was blocked because the monitor task state is '" + taskState + "'. Stop & Finalize first. ZIP packages may still be removed while the task is active or indeterminate.");
                 if (Directory.Exists(fullPath))
                 {
@@ -602,7 +602,7 @@ namespace CynoVan.IISMonitor
                 string latestPath = Path.Combine(currentRoot, "LATEST_SESSION.txt");
                 try
                 {
-                    if (File.Exists(latestPath) && !Directory.Exists((File.ReadAllText(latestPath, Encoding.UTF8).Trim())))
+                    if (File.Exists(latestPath) && !Directory.Exists(File.ReadAllText(latestPath, Encoding.UTF8).Trim()))
                     {
                         foreach (string name in new[] { "LATEST_SESSION.txt", "LIVE_METRICS.json", "LIVE_DASHBOARD.txt", "SUMMARY.txt", "FIELD_CAPABILITIES.txt", "STORAGE_STATUS.txt", "RUN_RESULT.json" })
                         {

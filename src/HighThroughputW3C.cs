@@ -326,10 +326,10 @@ namespace CynoVan.IISMonitor
                 {
                     // An unknown label leaves the default site in place, so rows from an
                     // unregistered site are attributed to the default.
-                    SiteContext bySite = FindSite(siteLabel, siteLabel);
-                    if (bySite != null)
+                    SiteContext labelledSite = FindSite(siteLabel, siteLabel);
+                    if (labelledSite != null)
                     {
-                        siteContext = bySite;
+                        siteContext = labelledSite;
                     }
                 }
             }
@@ -367,7 +367,7 @@ namespace CynoVan.IISMonitor
             // The raw stem, cut without the "[TRUNCATED]" suffix, is what physical resolution
             // uses. It is empty when the stem is not logged, and ResolvePhysical then returns
             // UNAVAILABLE_WITHOUT_URI.
-            string safeTrafficUri = rawUriStem.Length > 4096 ? rawUriStem.Substring(0, 4096) : rawUriStem;
+            string physicalUriStem = rawUriStem.Length > 4096 ? rawUriStem.Substring(0, 4096) : rawUriStem;
             uriStem = Truncate(uriStem, 4096);
 
             string uriQuery = GetValue(values, indexes, "cs-uri-query");
@@ -551,7 +551,7 @@ namespace CynoVan.IISMonitor
             bool retainPhysical = retainOutcome || retainSampledDetail || detailSampleEvery <= 1;
             PhysicalResolution physical = ResolvePhysical(
                 siteContext,
-                safeTrafficUri,
+                physicalUriStem,
                 retainPhysical,
                 ref physicalProbeBudget);
 

@@ -245,41 +245,41 @@ namespace CynoVan.IISMonitor
             // size, because charts and tables cannot lay out at that size.
             if (operationRunning || IsDisposed || Disposing || !IsHandleCreated || WindowState == FormWindowState.Minimized || ClientSize.Width <= 0 || ClientSize.Height <= 0) return;
             string path = Path.Combine(currentRoot, "LIVE_METRICS.json");
-            Dictionary<string, object> m = TryReadMetricsSnapshot(path);
-            bool hasLiveSnapshot = m != null;
+            Dictionary<string, object> metrics = TryReadMetricsSnapshot(path);
+            bool hasLiveSnapshot = metrics != null;
             // The task status file is read only when the live snapshot is missing, which avoids a
             // second file read on every normal tick.
             bool statusClaimsActive = !hasLiveSnapshot && CurrentTaskStatusClaimsActive();
             if (FinalSessionDisplayRules.ShouldLoadHistoricalSnapshot(hasLiveSnapshot, statusClaimsActive))
             {
-                m = TryReadLatestFinalSessionMetrics();
+                metrics = TryReadLatestFinalSessionMetrics();
             }
-            if (m != null)
+            if (metrics != null)
             {
-                ApplyMetrics(m);
+                ApplyMetrics(metrics);
                 if (mainTabs != null && (ReferenceEquals(mainTabs.SelectedTab, trafficTab) || ReferenceEquals(mainTabs.SelectedTab, requestsTab)))
                 {
                     // checked() throws rather than wrapping if the double is beyond the long
                     // range. Negative or missing values are floored to 0 first.
-                    long rev = checked((long)Math.Max(0D, GetDouble(m, "CompletedRequests")));
-                    long liveRev = LiveTableBridge.GetLong(m, "LiveTablesRevision");
-                    bool hasLiveTables = liveRev > 0 && !string.IsNullOrWhiteSpace(GetString(m, "LiveTablesJson", string.Empty));
-                    string collectorState = GetString(m, "W3CCollectorState", string.Empty);
-                    string sessionPath = GetString(m, "SessionDirectory", string.Empty);
-                    string runState = GetString(m, "State", string.Empty);
+                    long completedRequests = checked((long)Math.Max(0D, GetDouble(metrics, "CompletedRequests")));
+                    long liveTablesRevision = LiveTableBridge.GetLong(metrics, "LiveTablesRevision");
+                    bool hasLiveTables = liveTablesRevision > 0 && !string.IsNullOrWhiteSpace(GetString(metrics, "LiveTablesJson", string.Empty));
+                    string collectorState = GetString(metrics, "W3CCollectorState", string.Empty);
+                    string sessionPath = GetString(metrics, "SessionDirectory", string.Empty);
+                    string runState = GetString(metrics, "State", string.Empty);
                     // Prefers the worker's own table revision when live tables exist. Otherwise
                     // the completed-request count stands in as the change marker, so tables redraw
                     // only when new requests were counted.
-                    bool tableVersionChanged = hasLiveTables ? (liveRev != lastRenderedLiveTablesRevision) : (rev != lastRenderedCompletedRequests);
+                    bool tableVersionChanged = hasLiveTables ? (liveTablesRevision != lastRenderedLiveTablesRevision) : (completedRequests != lastRenderedCompletedRequests);
                     if (tableVersionChanged || !string.Equals(collectorState, lastRenderedCollectorState, StringComparison.Ordinal) ||
                         !string.Equals(sessionPath, lastRenderedSession, StringComparison.OrdinalIgnoreCase) || !string.Equals(runState, lastRenderedRunState, StringComparison.Ordinal))
                     {
                         // The remembered values move forward only after a successful render, so a
                         // failed render is retried on the next tick.
-                        if (RefreshTables(m))
+                        if (RefreshTables(metrics))
                         {
-                            lastRenderedCompletedRequests = rev;
-                            lastRenderedLiveTablesRevision = hasLiveTables ? liveRev : 0;
+                            lastRenderedCompletedRequests = completedRequests;
+                            lastRenderedLiveTablesRevision = hasLiveTables ? liveTablesRevision : 0;
                             lastRenderedCollectorState = collectorState;
                             lastRenderedSession = sessionPath;
                             lastRenderedRunState = runState;
@@ -288,7 +288,7 @@ namespace CynoVan.IISMonitor
                 }
                 if (mainTabs != null && ReferenceEquals(mainTabs.SelectedTab, fullLogsTab))
                 {
-                    RefreshFullLogViewer(m, false);
+                    RefreshFullLogViewer(metrics, false);
                 }
             }
             else
@@ -441,26 +441,26 @@ namespace CynoVan.IISMonitor
             return false;
         }
 
-        private void ApplyMetrics(Dictionary<string, object> m)
+        private void ApplyMetrics(Dictionary<string, object> metrics)
         {
-            string state = GetString(m, "State", "UNKNOWN");
-            string last = GetString(m, "LastUpdate", string.Empty);
+            string state = GetString(metrics, "State", "UNKNOWN");
+            string lastUpdate = GetString(metrics, "LastUpdate", string.Empty);
             bool claimsActive = RuntimeRecoveryRules.ClaimsActive(state);
             lastMetricsClaimedActive = claimsActive;
             if (!claimsActive) DisposeFastLiveCounters();
             // Staleness applies only to a session that claims to be running. A finished snapshot
             // is never called delayed however old it is.
-            bool stale = claimsActive && !RuntimeRecoveryRules.IsHeartbeatFresh(last, DateTimeOffset.Now);
+            bool stale = claimsActive && !RuntimeRecoveryRules.IsHeartbeatFresh(lastUpdate, DateTimeOffset.Now);
             if (stale) state = "PROCESSING BACKLOG • TELEMETRY DELAYED";
-            string verdict = GetString(m, "Verdict", "No verdict available");
+            string verdict = GetString(metrics, "Verdict", "No verdict available");
             if (stale) verdict = "The last telemetry snapshot is delayed. A running worker is never force-terminated from heartbeat age alone; Stop & Finalize remains available.";
-            double currentQueue = GetDouble(m, "CurrentQueue");
-            double rejected = GetDouble(m, "RejectedRequestIncrease");
-            double http5xx = GetDouble(m, "Http5xx");
-            double criticalW3c = GetDouble(m, "CriticalW3CErrors");
-            double peakQueueValue = GetDouble(m, "PeakQueue");
-            double positiveQueueSamples = GetDouble(m, "QueuePositiveSamples");
-            double measuredQueueSamples = GetDouble(m, "QueueSamples");
+            double currentQueue = GetDouble(metrics, "CurrentQueue");
+            double rejected = GetDouble(metrics, "RejectedRequestIncrease");
+            double http5xx = GetDouble(metrics, "Http5xx");
+            double criticalW3c = GetDouble(metrics, "CriticalW3CErrors");
+            double peakQueueValue = GetDouble(metrics, "PeakQueue");
+            double positiveQueueSamples = GetDouble(metrics, "QueuePositiveSamples");
+            double measuredQueueSamples = GetDouble(metrics, "QueueSamples");
             FinalSessionDisplayRules.QueueSeverityLevel queueSeverity =
                 FinalSessionDisplayRules.GetQueueSeverity(currentQueue, peakQueueValue, positiveQueueSamples, measuredQueueSamples);
             bool transientQueue = queueSeverity == FinalSessionDisplayRules.QueueSeverityLevel.Transient;
@@ -469,14 +469,14 @@ namespace CynoVan.IISMonitor
             // queue verdict is softened, so the pill and the health text agree.
             if (!backlogCritical && verdict.StartsWith("CRITICAL: A request queue appeared", StringComparison.OrdinalIgnoreCase))
                 verdict = "ATTENTION: One request briefly entered the queue and cleared without a rejection or server error.";
-            bool configurationUnchanged = GetBoolean(m, "IISConfigurationUnchanged", true);
+            bool configurationUnchanged = GetBoolean(metrics, "IISConfigurationUnchanged", true);
             // Ten or more 5xx responses count as exceeding acceptable load and escalate to
             // critical. For example, 9 stays at caution and 10 is critical.
             bool acceptableServingLoadWasExceeded = http5xx >= 10D;
             bool critical = FinalSessionDisplayRules.IsCritical(state, verdict, rejected, queueSeverity,
                 acceptableServingLoadWasExceeded, criticalW3c);
-            bool caution = !critical && (stale || http5xx > 0 || GetDouble(m, "SystemCpuPercent") >= 90D ||
-                GetDouble(m, "DiskLatencyMs") >= 50D);
+            bool caution = !critical && (stale || http5xx > 0 || GetDouble(metrics, "SystemCpuPercent") >= 90D ||
+                GetDouble(metrics, "DiskLatencyMs") >= 50D);
             bool running = claimsActive;
             startButton.Enabled = !running;
             stopButton.Enabled = running;
@@ -495,14 +495,14 @@ namespace CynoVan.IISMonitor
             {
                 configurationNoticeLabel.Visible = !configurationUnchanged;
             }
-            string collectorState = GetString(m, "W3CCollectorState", "WAITING FOR COMPLETED IIS REQUESTS");
-            double backlog = GetDouble(m, "W3CBacklogBytes");
+            string collectorState = GetString(metrics, "W3CCollectorState", "WAITING FOR COMPLETED IIS REQUESTS");
+            double backlog = GetDouble(metrics, "W3CBacklogBytes");
             healthLabel.Text = verdict + "  •  W3C: " + collectorState + (backlog > 0 ? "  •  Backlog " + FormatBytes(backlog) : string.Empty);
             healthLabel.ForeColor = critical ? Theme.Red : caution ? Theme.Amber : transientQueue ? Theme.AttentionGreen : Theme.Green;
             healthLabel.BackColor = critical ? Color.FromArgb(68, 20, 31) : caution ? Color.FromArgb(64, 46, 15) : transientQueue ? Color.FromArgb(16, 72, 50) : Color.FromArgb(11, 62, 54);
             if (statusHealthLabel != null)
             {
-                string affectedSiteNames = GetAffectedErrorSites(m);
+                string affectedSiteNames = GetAffectedErrorSites(metrics);
                 // Branches go from most to least serious. Read errors come first because they make
                 // every other total unreliable.
                 if (criticalW3c > 0)
@@ -550,66 +550,65 @@ namespace CynoVan.IISMonitor
                     statusHealthLabel.ForeColor = Theme.Green; statusHealthLabel.BackColor = Color.FromArgb(11, 62, 54);
                 }
             }
-            double elapsed = GetDouble(m, "ElapsedSeconds");
-            double remaining = GetDouble(m, "RemainingSeconds");
+            double elapsed = GetDouble(metrics, "ElapsedSeconds");
+            double remaining = GetDouble(metrics, "RemainingSeconds");
             elapsedLabel.Text = running ? "Elapsed " + FormatDuration(elapsed) + "  •  Remaining " + FormatDuration(remaining) : "Finalized  •  Session duration " + FormatDuration(elapsed);
-            lastUpdateLabel.Text = (running ? string.Empty : "LAST COMPLETED SESSION — NOT LIVE  •  ") + "Computer " + GetString(m, "Computer", "") + "  •  Updated " + FormatTimestamp(last);
+            lastUpdateLabel.Text = (running ? string.Empty : "LAST COMPLETED SESSION — NOT LIVE  •  ") + "Computer " + GetString(metrics, "Computer", "") + "  •  Updated " + FormatTimestamp(lastUpdate);
 
-            string peakSource = GetString(m, "ConnectionPeakSource", "SAMPLED_CURRENT_CONNECTIONS");
+            string peakSource = GetString(metrics, "ConnectionPeakSource", "SAMPLED_CURRENT_CONNECTIONS");
             string highWaterNote = peakSource.IndexOf("HIGH_WATER", StringComparison.OrdinalIgnoreCase) >= 0 ? " • high-water recovered" : string.Empty;
-            bool hasSampledPeak = m.ContainsKey("SampledPeakConnections");
+            bool hasSampledPeak = metrics.ContainsKey("SampledPeakConnections");
             string connectionsNote;
             if (hasSampledPeak)
-                connectionsNote = "Sampled peak " + FormatNumber(GetDouble(m, "SampledPeakConnections"), "N0") +
+                connectionsNote = "Sampled peak " + FormatNumber(GetDouble(metrics, "SampledPeakConnections"), "N0") +
                     " • not visitors";
             else if (peakSource.IndexOf("REQUEST_ACTIVITY_LOWER_BOUND", StringComparison.OrdinalIgnoreCase) >= 0)
-                connectionsNote = "Peak >=" + FormatNumber(GetDouble(m, "PeakConnections"), "N0") +
+                connectionsNote = "Peak >=" + FormatNumber(GetDouble(metrics, "PeakConnections"), "N0") +
                     " • request-confirmed";
             else
-                connectionsNote = "Peak " + FormatNumber(GetDouble(m, "PeakConnections"), "N0") + highWaterNote +
+                connectionsNote = "Peak " + FormatNumber(GetDouble(metrics, "PeakConnections"), "N0") + highWaterNote +
                     " • not visitors";
-            connectionsCard.SetValue(FormatNumber(GetDouble(m, "CurrentConnections"), "N0"), connectionsNote);
-            rpsCard.SetValue(FormatNumber(GetDouble(m, "RequestsPerSecond"), "N2"), "Peak " + FormatNumber(GetDouble(m, "PeakRequestsPerSecond"), "N2"));
+            connectionsCard.SetValue(FormatNumber(GetDouble(metrics, "CurrentConnections"), "N0"), connectionsNote);
+            rpsCard.SetValue(FormatNumber(GetDouble(metrics, "RequestsPerSecond"), "N2"), "Peak " + FormatNumber(GetDouble(metrics, "PeakRequestsPerSecond"), "N2"));
             queueCard.SetValue(FormatNumber(currentQueue, "N0"), "Peak " + FormatNumber(peakQueueValue, "N0"), backlogCritical ? Theme.Red : transientQueue ? Theme.AttentionGreen : Theme.Green);
             rejectedCard.SetValue(FormatNumber(rejected, "N0"), "Since monitoring began", rejected > 0 ? Theme.Red : Theme.Green);
-            errorsCard.SetValue(FormatNumber(http5xx, "N0"), FormatNumber(GetDouble(m, "Http4xx"), "N0") + " handled 4xx", http5xx > 0 ? Theme.Red : Theme.Green);
-            outboundCard.SetValue(FormatNumber(GetDouble(m, "PhysicalOutboundMbps"), "N2") + " Mbps", "Peak " + FormatNumber(GetDouble(m, "PeakPhysicalOutboundMbps"), "N2"));
-            cpuCard.SetValue(FormatNumber(GetDouble(m, "SystemCpuPercent"), "N1") + "%", "Peak " + FormatNumber(GetDouble(m, "PeakSystemCpuPercent"), "N1") + "%", GetDouble(m, "SystemCpuPercent") >= 90D ? Theme.Amber : (Color?)null);
+            errorsCard.SetValue(FormatNumber(http5xx, "N0"), FormatNumber(GetDouble(metrics, "Http4xx"), "N0") + " handled 4xx", http5xx > 0 ? Theme.Red : Theme.Green);
+            outboundCard.SetValue(FormatNumber(GetDouble(metrics, "PhysicalOutboundMbps"), "N2") + " Mbps", "Peak " + FormatNumber(GetDouble(metrics, "PeakPhysicalOutboundMbps"), "N2"));
+            cpuCard.SetValue(FormatNumber(GetDouble(metrics, "SystemCpuPercent"), "N1") + "%", "Peak " + FormatNumber(GetDouble(metrics, "PeakSystemCpuPercent"), "N1") + "%", GetDouble(metrics, "SystemCpuPercent") >= 90D ? Theme.Amber : (Color?)null);
             // The worker reports megabytes; they are multiplied out to bytes for FormatBytes. For
             // example, 512 MB gives 536,870,912 bytes.
-            memoryCard.SetValue(FormatBytes(GetDouble(m, "AvailableMemoryMB") * 1024D * 1024D), "Lowest " + FormatBytes(GetDouble(m, "MinimumAvailableMemoryMB") * 1024D * 1024D));
+            memoryCard.SetValue(FormatBytes(GetDouble(metrics, "AvailableMemoryMB") * 1024D * 1024D), "Lowest " + FormatBytes(GetDouble(metrics, "MinimumAvailableMemoryMB") * 1024D * 1024D));
             object w3wpPrivateObj;
             object monitorWorkingSetObj;
             object combinedRamObj;
-            bool hasW3wp = m.TryGetValue("W3wpPrivateBytes", out w3wpPrivateObj) && w3wpPrivateObj != null;
-            bool hasMonitorWorkingSet = m.TryGetValue("MonitorEngineWorkingSetBytes", out monitorWorkingSetObj) && monitorWorkingSetObj != null;
-            bool hasCombinedRam = m.TryGetValue("CombinedIISAndMonitorRamBytes", out combinedRamObj) && combinedRamObj != null;
-            string workerDetail = "IIS " + (hasW3wp ? FormatBytes(GetDouble(m, "W3wpPrivateBytes")) : "N/A")
-                + " • Monitor " + (hasMonitorWorkingSet ? FormatBytes(GetDouble(m, "MonitorEngineWorkingSetBytes")) : "not recorded");
-            string workerValue = hasCombinedRam ? FormatBytes(GetDouble(m, "CombinedIISAndMonitorRamBytes"))
-                : hasW3wp ? FormatBytes(GetDouble(m, "W3wpPrivateBytes")) : "N/A";
+            bool hasW3wp = metrics.TryGetValue("W3wpPrivateBytes", out w3wpPrivateObj) && w3wpPrivateObj != null;
+            bool hasMonitorWorkingSet = metrics.TryGetValue("MonitorEngineWorkingSetBytes", out monitorWorkingSetObj) && monitorWorkingSetObj != null;
+            bool hasCombinedRam = metrics.TryGetValue("CombinedIISAndMonitorRamBytes", out combinedRamObj) && combinedRamObj != null;
+            string workerDetail = "IIS " + (hasW3wp ? FormatBytes(GetDouble(metrics, "W3wpPrivateBytes")) : "N/A")
+                + " • Monitor " + (hasMonitorWorkingSet ? FormatBytes(GetDouble(metrics, "MonitorEngineWorkingSetBytes")) : "not recorded");
+            string workerValue = hasCombinedRam ? FormatBytes(GetDouble(metrics, "CombinedIISAndMonitorRamBytes"))
+                : hasW3wp ? FormatBytes(GetDouble(metrics, "W3wpPrivateBytes")) : "N/A";
             // Amber marks a value that falls back to IIS memory alone because no combined figure
             // was recorded.
             workerCard.SetValue(workerValue, workerDetail, hasCombinedRam ? null : (Color?)Theme.Amber);
-            double ownedBytes = GetDouble(m, "MonitorOwnedBytes");
-            double ceilingBytes = GetDouble(m, "StorageCeilingBytes");
+            double ownedBytes = GetDouble(metrics, "MonitorOwnedBytes");
+            double ceilingBytes = GetDouble(metrics, "StorageCeilingBytes");
             // Percent of the reported ceiling, for example 250 MB owned of 1,000 MB gives 25.0%.
             // Without a ceiling value, a fixed label is shown.
             storageCard.SetValue(FormatBytes(ownedBytes), ceilingBytes > 0 ? FormatNumber(ownedBytes / ceilingBytes * 100D, "N1") + "% of " + FormatBytes(ceilingBytes) + " ceiling" : "1,000 MB ceiling");
-            originSummaryLabel.Text = "COMPLETED ORIGIN TRAFFIC  •  " + FormatNumber(GetDouble(m, "CompletedRequests"), "N0") + " requests  •  " +
-                FormatBytes(GetDouble(m, "CompletedBytesSent")) + " sent  •  " + FormatBytes(GetDouble(m, "CompletedBytesReceived")) + " received  •  " +
-                FormatNumber(GetDouble(m, "Http4xx"), "N0") + " handled 4xx  •  " + FormatNumber(GetDouble(m, "Http5xx"), "N0") + " server 5xx";
-            originSummaryLabel.ForeColor = GetDouble(m, "Http5xx") > 0 ? Theme.Red : Theme.Ice;
-            ApplyNetworkMetrics(m, running);
+            originSummaryLabel.Text = "COMPLETED ORIGIN TRAFFIC  •  " + FormatNumber(GetDouble(metrics, "CompletedRequests"), "N0") + " requests  •  " +
+                FormatBytes(GetDouble(metrics, "CompletedBytesSent")) + " sent  •  " + FormatBytes(GetDouble(metrics, "CompletedBytesReceived")) + " received  •  " +
+                FormatNumber(GetDouble(metrics, "Http4xx"), "N0") + " handled 4xx  •  " + FormatNumber(GetDouble(metrics, "Http5xx"), "N0") + " server 5xx";
+            originSummaryLabel.ForeColor = GetDouble(metrics, "Http5xx") > 0 ? Theme.Red : Theme.Ice;
+            ApplyNetworkMetrics(metrics, running);
             SetOverviewSessionScope(running);
-            string stamp = GetString(m, "LastUpdate", "");
             // Charts are rebuilt from the CSV only when the snapshot timestamp changes, which
-            // keeps the file re-read off every refresh tick. The stamp is stored after the
+            // keeps the file re-read off every refresh tick. The timestamp is stored after the
             // rebuild, so a failed rebuild is tried again next time.
-            if (!string.Equals(stamp, lastMetricStamp, StringComparison.Ordinal))
+            if (!string.Equals(lastUpdate, lastMetricStamp, StringComparison.Ordinal))
             {
-                RefreshChartsFromPerformanceCsv(m);
-                lastMetricStamp = stamp;
+                RefreshChartsFromPerformanceCsv(metrics);
+                lastMetricStamp = lastUpdate;
             }
         }
 

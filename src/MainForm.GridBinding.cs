@@ -95,7 +95,7 @@ namespace CynoVan.IISMonitor
 
                 // Every table rebuilt here carries this note so the user can see the numbers are
                 // partial.
-                string fallbackTruthNote = "BOUNDED FALLBACK • LATEST " + sourceRows.ToString("N0", CultureInfo.CurrentCulture) + " RETAINED DETAIL ROWS • AGGREGATE CSV REMAINS AUTHORITATIVE";
+                string fallbackNote = "BOUNDED FALLBACK • LATEST " + sourceRows.ToString("N0", CultureInfo.CurrentCulture) + " RETAINED DETAIL ROWS • AGGREGATE CSV REMAINS AUTHORITATIVE";
 
                 if (sitesMissing)
                 {
@@ -103,26 +103,26 @@ namespace CynoVan.IISMonitor
                         new[] { "IIS Site Name", "Requests", "BytesSent", "BytesReceived", "Errors4xx", "Errors5xx", "LastAccess" },
                         sites.Values.OrderByDescending(row => row.BytesSent).ThenByDescending(row => row.Requests).Select(row =>
                             new object[] { row.SiteName, row.Requests, row.BytesSent, row.BytesReceived, row.Errors4xx, row.Errors5xx, row.LastAccess }));
-                    SetGridStatus(sitesGrid, fallbackTruthNote, Theme.Ice);
+                    SetGridStatus(sitesGrid, fallbackNote, Theme.Ice);
                 }
 
                 if (filesMissing)
                 {
-                    FillContentGridsFromRollups(files.Values, fallbackTruthNote);
+                    FillContentGridsFromRollups(files.Values, fallbackNote);
                 }
 
                 if (statusesMissing)
                 {
                     FillGridFromValues(statusGrid, new[] { "HttpStatus", "Requests" },
                         statusCounts.OrderByDescending(pair => pair.Value).Select(pair => new object[] { pair.Key, pair.Value }));
-                    SetGridStatus(statusGrid, fallbackTruthNote, Theme.Ice);
+                    SetGridStatus(statusGrid, fallbackNote, Theme.Ice);
                 }
 
                 if (classificationsMissing)
                 {
                     FillGridFromValues(classificationGrid, new[] { "Classification", "Requests" },
                         classificationCounts.OrderByDescending(pair => pair.Value).Select(pair => new object[] { pair.Key, pair.Value }));
-                    SetGridStatus(classificationGrid, fallbackTruthNote, Theme.Ice);
+                    SetGridStatus(classificationGrid, fallbackNote, Theme.Ice);
                 }
             }
             catch (Exception ex)

@@ -686,7 +686,7 @@ namespace CynoVan.IISMonitor
             }
         }
 
-        private static string IsHttpStatusNormallySafe(string status)
+        private static string DescribeHttpStatusSafety(string status)
         {
             int code = ParseIntegerValue(status);
             if (code >= 200 && code < 400) { return "Yes"; }

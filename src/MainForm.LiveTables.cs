@@ -62,7 +62,7 @@ namespace CynoVan.IISMonitor
             }
 
             string liveJsonPath;
-            string deterministicLiveJsonPath;
+            string expectedLiveJsonPath;
             try
             {
                 // Both paths are normalised and must match exactly (ignoring case) before any file
@@ -70,8 +70,8 @@ namespace CynoVan.IISMonitor
                 // LIVE_TABLES.json in the recorded session directory is rejected. An unparsable
                 // path throws here and also falls back.
                 liveJsonPath = System.IO.Path.GetFullPath(recordedJson.Trim().Trim('"'));
-                deterministicLiveJsonPath = System.IO.Path.GetFullPath(System.IO.Path.Combine(recordedSessionDir, "LIVE_TABLES.json"));
-                if (!string.Equals(liveJsonPath, deterministicLiveJsonPath, StringComparison.OrdinalIgnoreCase))
+                expectedLiveJsonPath = System.IO.Path.GetFullPath(System.IO.Path.Combine(recordedSessionDir, "LIVE_TABLES.json"));
+                if (!string.Equals(liveJsonPath, expectedLiveJsonPath, StringComparison.OrdinalIgnoreCase))
                 {
                     return null;
                 }
@@ -345,16 +345,16 @@ namespace CynoVan.IISMonitor
             FillGridFromValues(errorRequestsGrid, requestColumns, liveErrorRequests.Select(requestProjection), "Time", ListSortDirection.Descending);
 
             string sessionDir = ResolveSessionDirectory(metrics);
-            int boundedDiskSiteRows = 0;
-            int boundedDiskFileRows = 0;
+            int diskHistoryRows = 0;
+            int diskErrorRows = 0;
             // Disk history is read only while the requests tab is visible, which keeps the tail
             // read of the CSV off every refresh. It runs after the live rows were bound, so when
             // it succeeds it replaces both recentGrid and errorRequestsGrid with the last 2,000
             // CSV lines.
             if (mainTabs != null && mainTabs.SelectedTab == requestsTab && !string.IsNullOrWhiteSpace(sessionDir))
             {
-                string history = ResolveCsvPath(metrics, "CompletedRequestsCsv", sessionDir, "COMPLETED_REQUESTS.csv");
-                boundedDiskSiteRows = FillRequestHistoryFromCsv(history, out boundedDiskFileRows);
+                string historyPath = ResolveCsvPath(metrics, "CompletedRequestsCsv", sessionDir, "COMPLETED_REQUESTS.csv");
+                diskHistoryRows = FillRequestHistoryFromCsv(historyPath, out diskErrorRows);
             }
 
             FillGridFromValues(statusGrid, new[]
@@ -369,7 +369,7 @@ namespace CynoVan.IISMonitor
             {
                 ParseIntegerValue(LiveTableBridge.GetString(row, "HttpStatus", "0")),
                 DescribeHttpStatus(LiveTableBridge.GetString(row, "HttpStatus", "UNKNOWN")),
-                IsHttpStatusNormallySafe(LiveTableBridge.GetString(row, "HttpStatus", "UNKNOWN")),
+                DescribeHttpStatusSafety(LiveTableBridge.GetString(row, "HttpStatus", "UNKNOWN")),
                 FriendlyLoggedValue(LiveTableBridge.GetString(row, "AffectedSites", "Selected sites")),
                 LiveTableBridge.GetLong(row, "Requests"),
                 DescribeHttpStatusAction(LiveTableBridge.GetString(row, "HttpStatus", "UNKNOWN"))
@@ -394,16 +394,16 @@ namespace CynoVan.IISMonitor
             SetGridStatus(uploadsGrid, uploadedFiles.Count().ToString("N0", CultureInfo.CurrentCulture) + " UPLOADED FILES / URLS • NUMERIC BANDWIDTH ORDER", uploadedFiles.Any() ? Theme.Green : Theme.Muted);
             SetGridStatus(allContentGrid, liveFiles.Count.ToString("N0", CultureInfo.CurrentCulture) + " FILES / URLS • ALL ORIGIN ACTIVITY", liveFiles.Count > 0 ? Theme.Green : Theme.Muted);
             // Counts from the disk read take over from the live counts only when the disk read
-            // returned rows. boundedDiskFileRows holds the error count from the out parameter.
-            int boundedHistoryRows = boundedDiskSiteRows > 0 ? boundedDiskSiteRows : liveRequests.Count;
-            int boundedErrorRows = boundedDiskSiteRows > 0 ? boundedDiskFileRows : liveErrorRequests.Count;
+            // returned rows. diskErrorRows holds the error count from the out parameter.
+            int boundedHistoryRows = diskHistoryRows > 0 ? diskHistoryRows : liveRequests.Count;
+            int boundedErrorRows = diskHistoryRows > 0 ? diskErrorRows : liveErrorRequests.Count;
             // With disk rows, history counts as complete only when the authoritative count fits in
             // them. For example, 1,500 completed requests with 2,000 rows read is complete, while
             // 5,000 completed shows "2,000 OF 5,000 SHOWN". Without disk rows the writer's
             // LiveRequestHistoryComplete flag wins, and its default compares the live row count
             // with the authoritative count.
-            bool historyComplete = boundedDiskSiteRows > 0
-                ? authoritativeCompleted <= boundedDiskSiteRows
+            bool historyComplete = diskHistoryRows > 0
+                ? authoritativeCompleted <= diskHistoryRows
                 : GetBoolean(metrics, "LiveRequestHistoryComplete", liveRequests.Count >= authoritativeCompleted);
             string historyCoverage = historyComplete
                 ? boundedHistoryRows.ToString("N0", CultureInfo.CurrentCulture) + " REQUESTS • COMPLETE SESSION HISTORY • LIVE TABLE SNAPSHOT"
@@ -416,7 +416,7 @@ namespace CynoVan.IISMonitor
             // Runs only when neither the live window nor the disk history showed a request row.
             // The aggregate row counts are passed on, so grids that already show rows keep their
             // status text.
-            if (liveRequests.Count == 0 && boundedDiskSiteRows == 0)
+            if (liveRequests.Count == 0 && diskHistoryRows == 0)
             {
                 ApplyEmptyCollectorStatus(metrics, liveSites.Count, liveFiles.Count, liveStatuses.Count, liveClassifications.Count);
             }

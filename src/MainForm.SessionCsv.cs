@@ -45,11 +45,11 @@ namespace CynoVan.IISMonitor
                 {
                     // Newest by last write time, not by name, so the most recently active
                     // IISMonitor_ folder wins even if names don't sort by time.
-                    var scan = new DirectoryInfo(sessionContainer)
+                    var newestSession = new DirectoryInfo(sessionContainer)
                         .GetDirectories("IISMonitor_*")
                         .OrderByDescending(item => item.LastWriteTimeUtc)
                         .FirstOrDefault();
-                    if (scan != null) candidates.Add(scan.FullName);
+                    if (newestSession != null) candidates.Add(newestSession.FullName);
                 }
             }
             catch { }

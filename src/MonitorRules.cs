@@ -506,8 +506,8 @@ namespace CynoVan.IISMonitor
 
         internal static string RunSelfTest()
         {
-            JavaScriptSerializer json = new JavaScriptSerializer();
-            Dictionary<string, object> parsed = json.Deserialize<Dictionary<string, object>>(
+            JavaScriptSerializer serializer = new JavaScriptSerializer();
+            Dictionary<string, object> parsed = serializer.Deserialize<Dictionary<string, object>>(
                 "{\"LiveTableSource\":\"ATOMIC_LIVE_METRICS_JSON\",\"LiveSites\":" +
                 "[{\"SiteName\":\"ProbeSite\",\"Requests\":3}],\"LiveFiles\":" +
                 "[{\"SiteName\":\"ProbeSite\",\"UriStem\":\"/probe\",\"Requests\":2,\"DownloadRequests\":1,\"DownloadBytesSent\":2048,\"UploadRequests\":1,\"UploadBytesReceived\":4096}]," +
@@ -524,11 +524,11 @@ namespace CynoVan.IISMonitor
             Dictionary<string, object> transfer = GetRows(parsed, "LiveFiles")[0];
             if (GetLong(transfer, "DownloadBytesSent") != 2048 || GetLong(transfer, "UploadBytesReceived") != 4096)
                 throw new InvalidOperationException("Compiled live-table JSON bridge lost numeric transfer semantics.");
-            Dictionary<string, object> compactMetrics = json.Deserialize<Dictionary<string, object>>(
+            Dictionary<string, object> compactMetrics = serializer.Deserialize<Dictionary<string, object>>(
                 "{\"SessionDirectory\":\"C:\\\\Results\\\\Sessions\\\\IISMonitor_Probe\"," +
                 "\"LiveTablesJson\":\"C:\\\\Results\\\\Sessions\\\\IISMonitor_Probe\\\\LIVE_TABLES.json\"," +
                 "\"LiveTablesRevision\":7,\"LiveTablesCompletedRequests\":3}");
-            Dictionary<string, object> liveSnapshot = json.Deserialize<Dictionary<string, object>>(
+            Dictionary<string, object> liveSnapshot = serializer.Deserialize<Dictionary<string, object>>(
                 "{\"LiveTableSource\":\"ATOMIC_SESSION_LIVE_TABLES_JSON\"," +
                 "\"SessionDirectory\":\"C:\\\\Results\\\\Sessions\\\\IISMonitor_Probe\"," +
                 "\"LiveTablesRevision\":7,\"CompletedRequests\":3,\"LiveSites\":" +
@@ -648,9 +648,8 @@ namespace CynoVan.IISMonitor
             double observed = 0.0;
             if (values != null)
             {
-                foreach (double raw in values)
+                foreach (double value in values)
                 {
-                    double value = raw;
                     // NaN, infinities and negatives are ignored, so a series of only such values
                     // falls back to the default axis of 1.
                     if (!Double.IsNaN(value) && !Double.IsInfinity(value) && value > observed)
