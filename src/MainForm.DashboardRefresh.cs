@@ -337,7 +337,7 @@ namespace CynoVan.IISMonitor
                 }
                 // The counter is clamped to 0 so a stray negative reading never shows as
                 // connections.
-                double live = Math.Max(0D, (double)liveConnectionsCounter.NextValue());
+                double live = Math.Max(0D, liveConnectionsCounter.NextValue());
                 connectionsCard.SetPrimaryValue(FormatNumber(live, "N0"));
             }
             catch

@@ -254,8 +254,7 @@ namespace CynoVan.IISMonitor
 
         private static double? CsvConnectionsForChart(List<string> fields, Dictionary<string, int> index)
         {
-            double? current = CsvNullableDouble(fields, index, "CurrentConnections");
-            return current;
+            return CsvNullableDouble(fields, index, "CurrentConnections");
         }
 
         private static void ConfigureChartAxes(Chart chart, DateTime oldest, DateTime newest)
@@ -430,7 +429,7 @@ namespace CynoVan.IISMonitor
                     // The block size is bounded by the buffer, by the bytes left before the start
                     // of the file and by the 64 MB budget still unspent. With 10,000 bytes left it
                     // reads 4,096; with 1,000 left it reads 1,000.
-                    int read = (int)Math.Min((long)buffer.Length, Math.Min(position, 64L * 1024L * 1024L - scanned));
+                    int read = (int)Math.Min(buffer.Length, Math.Min(position, 64L * 1024L * 1024L - scanned));
                     position -= read;
                     stream.Position = position;
                     int actual = stream.Read(buffer, 0, read);
@@ -498,7 +497,7 @@ namespace CynoVan.IISMonitor
                 // the start.
                 long start = Math.Max(0L, stream.Length - maximumBytes);
                 stream.Seek(start, SeekOrigin.Begin);
-                int length = (int)Math.Min((long)maximumBytes, stream.Length - start);
+                int length = (int)Math.Min(maximumBytes, stream.Length - start);
                 byte[] bytes = new byte[length];
                 int offset = 0;
                 while (offset < length)
@@ -635,7 +634,7 @@ namespace CynoVan.IISMonitor
         {
             // Values of zero or less are shown as 0, as a long, so the column keeps one numeric
             // type.
-            return value > 0 ? (object)value : 0L;
+            return value > 0 ? value : 0L;
         }
 
         private static long AverageBytesValue(long bytes, long requests)

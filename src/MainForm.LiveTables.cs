@@ -324,7 +324,7 @@ namespace CynoVan.IISMonitor
             };
             // A single projection feeds both the recent grid and the error grid, so the two grids
             // show identical columns for the same request.
-            Func<Dictionary<string, object>, object[]> requestProjection = new Func<Dictionary<string, object>, object[]>(row => new object[]
+            Func<Dictionary<string, object>, object[]> requestProjection = row => new object[]
             {
                 ParseTimestampValue(LiveTableBridge.GetString(row, "Time", string.Empty)),
                 TransferSemantics.DescribeRequest(LiveTableBridge.GetString(row, "Method", ""), LiveTableBridge.GetString(row, "Status", "")),
@@ -336,7 +336,7 @@ namespace CynoVan.IISMonitor
                 FriendlyLoggedValue(LiveTableBridge.GetString(row, "Site", "UNKNOWN SITE")),
                 FriendlyLoggedValue(LiveTableBridge.GetString(row, "Client", "")),
                 LiveTableBridge.GetNullableDouble(row, "TimeMs")
-            });
+            };
             FillGridFromValues(recentGrid, requestColumns, liveRequests.Select(requestProjection), "Time", ListSortDirection.Descending);
 
             // The error grid is a filter over the same bounded live window, so it never lists more

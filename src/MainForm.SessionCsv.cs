@@ -93,8 +93,7 @@ namespace CynoVan.IISMonitor
                 var container = new DirectoryInfo(allowedContainer);
                 if ((container.Attributes & FileAttributes.ReparsePoint) != 0) return false;
 
-                var value = Path.GetFullPath(candidate.Trim().Trim('"'));
-                var normalized = value.TrimEnd(Path.DirectorySeparatorChar, Path.AltDirectorySeparatorChar);
+                var normalized = Path.GetFullPath(candidate.Trim().Trim('"')).TrimEnd(Path.DirectorySeparatorChar, Path.AltDirectorySeparatorChar);
                 if (!Directory.Exists(normalized)) return false;
                 var parent = Path.GetDirectoryName(normalized);
                 // Comparing the immediate parent rejects nested folders such as
@@ -235,7 +234,7 @@ namespace CynoVan.IISMonitor
                 if (schemaChanged)
                 {
                     grid.Columns.Clear();
-                    for (int columnIndex = 0; columnIndex < headers.Length; columnIndex = checked(columnIndex + 1))
+                    for (int columnIndex = 0; columnIndex < headers.Length; columnIndex++)
                     {
                         var column = new DataGridViewTextBoxColumn();
                         column.Name = "RawColumn" + columnIndex.ToString(CultureInfo.InvariantCulture);
@@ -245,10 +244,10 @@ namespace CynoVan.IISMonitor
                 }
                 while (grid.Rows.Count < rows.Count) grid.Rows.Add();
                 while (grid.Rows.Count > rows.Count) grid.Rows.RemoveAt(checked(grid.Rows.Count - 1));
-                for (int rowIndex = 0; rowIndex < rows.Count; rowIndex = checked(rowIndex + 1))
+                for (int rowIndex = 0; rowIndex < rows.Count; rowIndex++)
                 {
                     var values = rows[rowIndex] ?? new object[0];
-                    for (int columnIndex = 0; columnIndex < headers.Length; columnIndex = checked(columnIndex + 1))
+                    for (int columnIndex = 0; columnIndex < headers.Length; columnIndex++)
                     {
                         var value = columnIndex < values.Length ? values[columnIndex] : string.Empty;
                         var cell = grid.Rows[rowIndex].Cells[columnIndex];
@@ -281,7 +280,7 @@ namespace CynoVan.IISMonitor
         private static bool RawGridSchemaMatches(DataGridView grid, string[] headers)
         {
             if (grid == null || headers == null || grid.Columns.Count != headers.Length) return false;
-            for (int index = 0; index < headers.Length; index = checked(index + 1))
+            for (int index = 0; index < headers.Length; index++)
             {
                 // The comparison is ordinal and case sensitive, so a header that only changes case
                 // still triggers a column rebuild.
@@ -395,7 +394,7 @@ namespace CynoVan.IISMonitor
                 var headerParts = ParseCsvLine(header.TrimStart('\uFEFF'));
                 var columnIndexes = new Dictionary<string, int>(StringComparer.OrdinalIgnoreCase);
                 // When header names repeat, the later column's index wins.
-                for (int index = 0; index < headerParts.Count; index = checked(index + 1)) columnIndexes[headerParts[index]] = index;
+                for (int index = 0; index < headerParts.Count; index++) columnIndexes[headerParts[index]] = index;
 
                 var source = new List<TrafficRollup>();
                 foreach (var line in ReadSharedLines(path, FileAggregateCsvReadLimit))
@@ -476,7 +475,7 @@ namespace CynoVan.IISMonitor
                 Column("Last Download", GridValueKind.Timestamp, 175)
             }, rows
                 .Where(row => row.DownloadRequests > 0)
-                .Select(row => (object[])new object[]
+                .Select(row => new object[]
                 {
                     row.UriStem, DescribeContentType(row.UriStem), row.DownloadRequests, row.DownloadBytesSent,
                     AverageBytesValue(row.DownloadBytesSent, row.DownloadRequests), OptionalPositiveLong(row.PhysicalFileSizeBytes), row.SiteName,
@@ -497,7 +496,7 @@ namespace CynoVan.IISMonitor
                 Column("Last Upload", GridValueKind.Timestamp, 175)
             }, rows
                 .Where(row => row.UploadRequests > 0)
-                .Select(row => (object[])new object[]
+                .Select(row => new object[]
                 {
                     row.UriStem, DescribeContentType(row.UriStem), row.UploadRequests, row.UploadBytesReceived,
                     AverageBytesValue(row.UploadBytesReceived, row.UploadRequests), row.SiteName,
@@ -518,7 +517,7 @@ namespace CynoVan.IISMonitor
                 Column("Errors", GridValueKind.Integer, 65),
                 Column("Last Activity", GridValueKind.Timestamp, 175)
             }, rows
-                .Select(row => (object[])new object[]
+                .Select(row => new object[]
                 {
                     row.UriStem, DescribeContentType(row.UriStem),
                     TransferSemantics.DescribeAggregate(row.DownloadRequests, row.UploadRequests, row.SubmissionRequests, row.MetadataRequests, row.ActionRequests, row.CacheValidationRequests),

@@ -154,8 +154,8 @@ internal sealed partial class MainForm : Form
         // Each metric grid keeps its own sort state, keyed by the grid instance. The header click
         // and formatting handlers look it up from here.
         gridSortStates[grid] = new GridSortState();
-        grid.CellFormatting += new DataGridViewCellFormattingEventHandler(Grid_CellFormatting);
-        grid.ColumnHeaderMouseClick += new DataGridViewCellMouseEventHandler(Grid_ColumnHeaderMouseClick);
+        grid.CellFormatting += Grid_CellFormatting;
+        grid.ColumnHeaderMouseClick += Grid_ColumnHeaderMouseClick;
         return grid;
     }
 
