@@ -2,11 +2,7 @@ using System;
 using System.Drawing;
 using System.Drawing.Drawing2D;
 using System.Drawing.Imaging;
-using System.IO.Compression;
-using System.Management;
-using System.Security.Cryptography;
 using System.Windows.Forms;
-using System.Windows.Forms.DataVisualization.Charting;
 
 namespace CynoVan.IISMonitor
 {

@@ -4,13 +4,8 @@ using System.Diagnostics;
 using System.IO;
 using System.Linq;
 using System.Reflection;
-using System.Security.AccessControl;
-using System.Security.Cryptography;
-using System.Security.Principal;
 using System.Text;
 using System.Threading;
-using System.Windows.Forms;
-using System.Windows.Forms.DataVisualization.Charting;
 using System.Web.Script.Serialization;
 using System.IO.Compression;
 

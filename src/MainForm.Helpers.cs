@@ -1,16 +1,13 @@
 using System;
 using System.Collections.Generic;
-using System.Data;
 using System.Drawing;
 using System.IO;
 using System.Linq;
 using System.Reflection;
 using System.Windows.Forms;
 using System.Windows.Forms.DataVisualization.Charting;
-using System.Web.Script.Serialization;
 using System.Globalization;
 using System.ComponentModel;
-using System.Diagnostics.Eventing.Reader;
 
 namespace CynoVan.IISMonitor
 {

@@ -2,14 +2,9 @@ namespace CynoVan.IISMonitor;
 
 using System;
 using System.Collections.Generic;
-using System.Data;
 using System.Drawing;
 using System.Globalization;
-using System.IO.Compression;
 using System.Linq;
-using System.Runtime.InteropServices;
-using System.Security.Cryptography;
-using System.Web.Script.Serialization;
 using System.Windows.Forms;
 using System.Windows.Forms.DataVisualization.Charting;
 internal sealed partial class MainForm : Form

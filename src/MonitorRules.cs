@@ -1,23 +1,13 @@
 using System;
 using System.Collections;
 using System.Collections.Generic;
-using System.Collections.Concurrent;
 using System.Globalization;
 using System.IO;
 using System.Drawing;
-using System.Drawing.Imaging;
-using System.IO.Compression;
 using System.Linq;
-using System.Net.Sockets;
 using System.Reflection;
-using System.Runtime.CompilerServices;
-using System.Security.Cryptography.X509Certificates;
-using System.Security.Principal;
-using System.Security.AccessControl;
 using System.Text;
 using System.Web.Script.Serialization;
-using System.Windows.Forms;
-using System.Windows.Forms.DataVisualization.Charting;
 
 namespace CynoVan.IISMonitor
 {
