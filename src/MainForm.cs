@@ -17,8 +17,7 @@ namespace CynoVan.IISMonitor
         private const int LegacyAggregateFallbackRowLimit = 5000;
         private const int LiveAggregateDisplayRowLimit = 500;
         /// <summary>
-        /// This is 10,002 rows, presumably a header plus 10,000 data rows plus one extra to detect
-        /// truncation.
+        /// Lines read from the top of the file-aggregate CSV, its header line included.
         /// </summary>
         private const int FileAggregateCsvReadLimit = 10002;
         /// <summary>
